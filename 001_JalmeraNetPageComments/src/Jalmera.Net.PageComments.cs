@@ -648,6 +648,18 @@ namespace Jalmera.Net.PageComments {
 			}
 		}
 		#endregion Events
+
+		#region Private Methods
+		/// <summary>
+		/// Disables the entry fields while the e-mailed code is awaited.
+		/// </summary>
+		private void DisableFields() {
+			email.Enabled = false;
+			author.Enabled = false;
+			title.Enabled = false;
+			message.Enabled = false;
+		}
+		#endregion Private Methods
 	}
 	#endregion Post Comment Web Form
 }
