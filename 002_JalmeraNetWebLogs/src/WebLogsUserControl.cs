@@ -266,7 +266,7 @@ namespace Jalmera.Net.WebLogs
 						html += pg + " ";
 					else
 						html += string.Format( href, pg, pg ); 
-				if ( WLD.current_page > 1 ) html = string.Format( href, 1, "&lt;&lt; back " ) + html; 
+				if ( WLD.current_page > 1 ) html = string.Format( href, WLD.current_page - 1, "&lt;&lt; back " ) + html; 
 				if ( WLD.current_page < WLD.total_pages ) html = html + string.Format( href, WLD.current_page + 1, "next &gt;&gt;" );
 
 				html += "</B>";

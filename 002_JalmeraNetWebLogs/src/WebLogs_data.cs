@@ -39,7 +39,7 @@ namespace Jalmera.Net.WebLogs
 		
 		protected int CalculateTotalPages( int logs_per_page, int log_count )
 		{
-			if ( logs_per_page == 0 ) return 1;
+			if ( logs_per_page == 0 || log_count == 0 ) return 1;
 			return Convert.ToInt32( Math.Ceiling( log_count / (float)logs_per_page ) );
 		}
 	}
