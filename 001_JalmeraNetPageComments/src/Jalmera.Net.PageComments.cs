@@ -581,7 +581,7 @@ namespace Jalmera.Net.PageComments {
 				}
 			}
 			category = Request.QueryString[ "cat"];
-			if( Request.QueryString[ "go"] == null & Request.QueryString[ "go"] == "") {
+			if( Request.QueryString[ "go"] == null || Request.QueryString[ "go"] == "") {
 				if( debug == "1") {
 					throw new Exception( "Redirect URL not found.  Pass 'go' in on querystring.");
 				} else {
@@ -612,7 +612,9 @@ namespace Jalmera.Net.PageComments {
 				byte[] code_bytes = new byte[ 8];
 				new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes( code_bytes);
 				this.ViewState[ "validation_code"] = BitConverter.ToUInt64( code_bytes, 0).ToString();
-				base.ViewState[ "Request.Form"] = Request.Form;
+				NameValueCollection form = new NameValueCollection();
+				form.Add( Request.Form);
+				base.ViewState[ "Request.Form"] = form;
 				DisableFields();
 				pnlValidation.Visible = true;
 				SmtpMail.SmtpServer = comments.mail_smtp_server;
