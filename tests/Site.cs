@@ -36,7 +36,8 @@ namespace Jalmera.Net.Tests
 				for ( int i = 0; ; i++ )
 				{
 					try { if ( http.GetAsync( Url + "/Default.aspx" ).Result.IsSuccessStatusCode ) break; }
-					catch ( AggregateException ) { if ( i > 180 ) throw; }
+					catch ( AggregateException ) {}
+					if ( i == 180 ) throw new TimeoutException( "The site did not start." );
 					Thread.Sleep( 1000 );
 				}
 		}

@@ -76,6 +76,7 @@ namespace Jalmera.Net.Tests
 			string file = site.Data( "weblog.xml" ), before = File.ReadAllText( file );
 			Browser browser = new Browser( site );
 			browser.Get( "/Default.aspx?blog_delete=6f1c0a52-3b1e-4c55-9a57-1d2f8c3e0a01" );
+			browser.Post( "blog$edit_id", "new", "blog$edit_date", "12/12/2026 08:00:00", "blog$edit_subject", "Not added", "blog$edit_weblog", "x", "blog$edit_submit", "Save" );
 			Assert.Equal( before, File.ReadAllText( file ) );
 
 			LogIn( browser, "weblogs" );
