@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Xunit;
@@ -34,7 +35,7 @@ namespace Jalmera.Net.Tests
 			browser.Get( "/Default.aspx" );
 			Assert.Contains( ">2 comment(s)</a>", Entries( browser )[0] );
 			Assert.Contains( ">1 comment(s)</a>", Entries( browser )[1] );
-			Assert.Contains( "<A href=\"/weblogs/PageComments/SubmitComment.aspx?x=weblog_comments&cat=6f1c0a52-3b1e-4c55-9a57-1d2f8c3e0a01&go=%2fDefault.aspx\">post a comment</A>", Entries( browser )[0] );
+			Assert.Contains( "<A href=\"/weblogs/PageComments/SubmitComment.aspx?x=weblog_comments&amp;cat=6f1c0a52-3b1e-4c55-9a57-1d2f8c3e0a01&amp;go=%2fDefault.aspx\">post a comment</A>", Entries( browser )[0] );
 			browser.Get( "/Default.aspx?blog_page=2" );
 			Assert.Contains( ">no comments</a>", Entries( browser )[0] );
 		}
@@ -81,7 +82,7 @@ namespace Jalmera.Net.Tests
 		{
 			File.Copy( site.Data( "weblog_comments.xml" ), Path.Combine( site.Root, "site", "outside.xml" ), true );
 			Browser browser = new Browser( site );
-			foreach ( string query in new[] { "cat=a&go=%2f", "x=none&cat=a&go=%2f", "x=../outside&cat=a&go=%2f", "x=weblog_comments&go=%2f", "x=weblog_comments&cat=a" } )
+			foreach ( string query in new[] { "cat=a&go=%2f", "x=none&cat=a&go=%2f", "x=../outside&cat=a&go=%2f", "x=weblog_comments&go=%2f", "x=weblog_comments&cat=a", "x=weblog_comments&cat=a&go=http%3a%2f%2fexample.com%2f" } )
 			{
 				browser.Get( "/weblogs/PageComments/SubmitComment.aspx?" + query );
 				Assert.Equal( HttpStatusCode.InternalServerError, browser.Status );
@@ -100,6 +101,7 @@ namespace Jalmera.Net.Tests
 			Assert.Contains( "id=\"email_validation\"", browser.Page );
 			string before = File.ReadAllText( file );
 			string code = Regex.Match( site.MailTo( "val@localhost" ), "comment: (\\d+)" ).Groups[1].Value;
+			Assert.DoesNotContain( code, Encoding.UTF8.GetString( System.Convert.FromBase64String( Browser.All( "id=\"__VIEWSTATE\" value=\"([^\"]*)\"", browser.Page )[0] ) ) );
 
 			browser.Post( "email_validation", code + "1", "Submit", "Post" );
 			Assert.Contains( "That code is not the one that was sent.", browser.Page );

@@ -77,7 +77,8 @@ namespace Jalmera.Net.Tests
 
 		public Browser( Site site ) { url = site.Url; }
 
-		public string Get( string path ) { return Read( http.GetAsync( url + path ).Result ); }
+		// Follows a link as written in the page's HTML.
+		public string Get( string href ) { return Read( http.GetAsync( url + WebUtility.HtmlDecode( href ) ).Result ); }
 
 		// Posts the current page back with the given name, value pairs.
 		public string Post( params string[] fields )

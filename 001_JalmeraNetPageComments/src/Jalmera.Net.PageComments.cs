@@ -293,7 +293,7 @@ namespace Jalmera.Net.PageComments {
 		#endregion
 		
 		#region Vars newed here
-		private string _comment_file = "PageComments.xml";
+		private string _comment_file = "PageComments";
 		private string _category = "";
 		private string _comment_href = "";
 		private string _post_href = "";
@@ -356,7 +356,7 @@ namespace Jalmera.Net.PageComments {
 				}
 				hlPost.NavigateUrl = String.Format( _post_href, base.Request.Path, current_xml);
 				Literal noPost = new Literal();
-				noPost.Text = String.Format( "<A href=\"{0}\">{1}</A>", hlPost.NavigateUrl, hlPost.Text);
+				noPost.Text = String.Format( "<A href=\"{0}\">{1}</A>", HttpUtility.HtmlAttributeEncode( hlPost.NavigateUrl), hlPost.Text);
 				for( int i = 0; i < hlPost.Parent.Controls.Count; i++) {
 					if( hlPost.Parent.Controls[ i] == hlPost) {
 						hlPost.Parent.Controls.AddAt( i + 1, noPost);
@@ -483,6 +483,7 @@ namespace Jalmera.Net.PageComments {
 					DataRow dtNewRow;
 					dtNewRow = dtComments.NewRow();
 					for( int ii = 0; ii < nvcComments[ i].Count; ii++) {
+						if( !dtComments.Columns.Contains( nvcComments[ i].Keys[ ii])) dtComments.Columns.Add( nvcComments[ i].Keys[ ii]);
 						dtNewRow[ nvcComments[ i].Keys[ ii]] = nvcComments[ i][ ii];
 					}
 					dtComments.Rows.Add( dtNewRow);
@@ -525,6 +526,8 @@ namespace Jalmera.Net.PageComments {
 			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
 			//
 			InitializeComponent();
+			// the view state keeps the e-mailed validation code: encrypt it
+			this.ViewStateEncryptionMode = ViewStateEncryptionMode.Always;
 			base.OnInit(e);
 		}
 		
@@ -581,9 +584,9 @@ namespace Jalmera.Net.PageComments {
 				}
 			}
 			category = Request.QueryString[ "cat"];
-			if( Request.QueryString[ "go"] == null || Request.QueryString[ "go"] == "") {
+			if( Request.QueryString[ "go"] == null || !Request.QueryString[ "go"].StartsWith( "/") || Request.QueryString[ "go"].StartsWith( "//") || Request.QueryString[ "go"].StartsWith( "/\\")) {
 				if( debug == "1") {
-					throw new Exception( "Redirect URL not found.  Pass 'go' in on querystring.");
+					throw new Exception( "Redirect URL not found.  Pass a path on this site as 'go' on querystring.");
 				} else {
 					throw new Exception( "Redirect URL not found.");
 				}
@@ -610,7 +613,7 @@ namespace Jalmera.Net.PageComments {
 			NameValueCollection nvcPost;
 			if( pnlValidation != null && this.ViewState[ "validation_code"] == null && comments.RequiresValidEmail( category) == true) {
 				byte[] code_bytes = new byte[ 8];
-				new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes( code_bytes);
+				using( System.Security.Cryptography.RNGCryptoServiceProvider rng = new System.Security.Cryptography.RNGCryptoServiceProvider()) rng.GetBytes( code_bytes);
 				this.ViewState[ "validation_code"] = BitConverter.ToUInt64( code_bytes, 0).ToString();
 				NameValueCollection form = new NameValueCollection();
 				form.Add( Request.Form);
