@@ -41,6 +41,9 @@ namespace Jalmera.Net.Tests
 			Assert.Equal( new[] { "5" }, Guids( data ) );
 			data.current_page = 2;
 			Assert.Equal( new[] { "3", "4" }, Guids( data ) );
+			data.DeleteLog( "1" );
+			data.current_page = 3;
+			Assert.Equal( new[] { "4", "5" }, Guids( data ) );
 		}
 
 		[Fact]

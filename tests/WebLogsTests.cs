@@ -46,6 +46,11 @@ namespace Jalmera.Net.Tests
 			browser.Get( Browser.All( "href=\"([^\"]*)\">permalink", browser.Page )[1] );
 			Assert.Equal( new[] { "Paging through the weblog" }, Browser.All( Titles, browser.Page ) );
 			Assert.Equal( "<A href=\"/Default.aspx?blog_page=2\">&lt;&lt; back</A>", Browser.All( Navigation, browser.Page )[0] );
+
+			browser.Get( "/Default.aspx?q=a%20b%2bc%26d&blog_show=6f1c0a52-3b1e-4c55-9a57-1d2f8c3e0a01" );
+			Assert.Equal( "<A href=\"/Default.aspx?q=a+b%2bc%26d\">&lt;&lt; back</A>", Browser.All( Navigation, browser.Page )[0] );
+			browser.Get( "/Default.aspx?q=a%20b%2bc%26d" );
+			Assert.Contains( "<A href=\"/Default.aspx?q=a+b%2bc%26d&blog_page=2\">next &gt;&gt;</A>", browser.Page );
 		}
 
 		[Fact]
@@ -54,6 +59,7 @@ namespace Jalmera.Net.Tests
 			Browser browser = new Browser( site );
 			LogIn( browser, "wrong" );
 			Assert.Contains( "blog$password", browser.Page );
+			Assert.Contains( "id=\"blog_hlRSS\" href=\"/weblogs/weblogs_rss.aspx?x=weblog&amp;t=rss\"", browser.Page );
 			Assert.DoesNotContain( "blog_pnlEdit", browser.Page );
 			Assert.DoesNotContain( "blog_edit=", browser.Page );
 
@@ -80,6 +86,8 @@ namespace Jalmera.Net.Tests
 			Assert.Equal( before, File.ReadAllText( file ) );
 
 			LogIn( browser, "weblogs" );
+			browser.Get( "/Default.aspx?blog_delete=6f1c0a52-3b1e-4c55-9a57-1d2f8c3e0a01" );
+			Assert.Equal( before, File.ReadAllText( file ) );
 			browser.Post( "blog$edit_id", "new", "blog$edit_date", "12/12/2026 08:00:00", "blog$edit_subject", "Added", "blog$edit_weblog", "<p>An <i>added</i> entry</p>", "blog$edit_submit", "Save" );
 			Assert.Equal( new[] { "Added", "Comments are open" }, Browser.All( Titles, browser.Page ) );
 			Assert.Contains( "<p>An <i>added</i> entry</p>", browser.Page );

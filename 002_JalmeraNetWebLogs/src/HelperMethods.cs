@@ -42,7 +42,7 @@ namespace Jalmera.Net.WebLogs
 					}
 					else
 					{
-						qs += qiName + "=" + Server.UrlEncode( qiValue );
+						qs += qiName + "=" + Server.UrlEncode( Server.UrlDecode( qiValue ) );
 					}
 				}
 
@@ -71,7 +71,7 @@ namespace Jalmera.Net.WebLogs
 					if ( qiName != itemName )
 					{ 
 						if ( qs.Length > 0 ) qs += "&";
-						qs += qiName + "=" + Server.UrlEncode( qiValue );
+						qs += qiName + "=" + Server.UrlEncode( Server.UrlDecode( qiValue ) );
 					}
 				}
 			}

@@ -76,6 +76,7 @@ namespace Jalmera.Net.WebLogs
 			WLD = new WebLogsDataXml( data_path + "\\" + xml_file );
 
 			login_valid = ValidateLogin();
+			if ( login_valid && Session[ me + "_token" ] == null ) Session[ me + "_token" ] = Guid.NewGuid().ToString();
 
 			// handle login/logout
 			if ( Request.QueryString[me + "_login"] == "1" )
@@ -103,9 +104,12 @@ namespace Jalmera.Net.WebLogs
 			phStyles.Controls.Add( litStyles );
 
 			// encode admin link
-			if ( hlWebLogsAdmin != null ) hlWebLogsAdmin.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.QueryString.ToString(), me + "_login", "1" ));
+			if ( hlWebLogsAdmin != null ) hlWebLogsAdmin.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.ServerVariables["QUERY_STRING"], me + "_login", "1" ));
 
-			// encode image/RSS hrefs to relative path
+			// encode image/RSS hrefs to relative path (from the markup each time: not kept in view state)
+			if ( imgWebLogs != null ) imgWebLogs.EnableViewState = false;
+			if ( hlRSS != null ) hlRSS.EnableViewState = false;
+			if ( imgRSS != null ) imgRSS.EnableViewState = false;
 			if ( imgWebLogs != null ) imgWebLogs.ImageUrl = weblogs_path + "images/" + imgWebLogs.ImageUrl;
 			if ( hlRSS != null ) hlRSS.NavigateUrl = weblogs_path + string.Format( hlRSS.NavigateUrl, _weblogs_file );
 			if ( imgRSS != null ) imgRSS.ImageUrl = weblogs_path + "images/" + imgRSS.ImageUrl;
@@ -123,7 +127,7 @@ namespace Jalmera.Net.WebLogs
 				if ( login_valid && (Request.QueryString[me + "_edit"] != null && Request.QueryString[me + "_edit"] != "" )) edit_click( Request.QueryString[me + "_edit"] );
 			}
 
-			if ( login_valid && (Request.QueryString[me + "_delete"] != null && Request.QueryString[me + "_delete"] != "" )) delete_click( Request.QueryString[me + "_delete"] );
+			if ( login_valid && Request.QueryString[me + "_token"] == (string)Session[ me + "_token" ] && (Request.QueryString[me + "_delete"] != null && Request.QueryString[me + "_delete"] != "" )) delete_click( Request.QueryString[me + "_delete"] );
 		}
 
 		private void repWebLogs_Load(object sender, System.EventArgs e)
@@ -144,7 +148,7 @@ namespace Jalmera.Net.WebLogs
 					switch ( ctrl.GetType().BaseType.ToString() )
 					{
 						case "Jalmera.Net.PageComments.PageComments_Count":
-							string query_string = Request.QueryString.ToString();
+							string query_string = Request.ServerVariables["QUERY_STRING"];
 							if ( query_string.Length > 0 ) query_string = "?" + query_string;
 							
 							Jalmera.Net.PageComments.PageComments_Count pcc = (Jalmera.Net.PageComments.PageComments_Count)ctrl;
@@ -170,7 +174,7 @@ namespace Jalmera.Net.WebLogs
 							{
 								HyperLink hlEdit = (HyperLink)ctrl;
 								hlEdit.Visible = true;
-								hlEdit.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.QueryString.ToString(), me + "_edit", tblWebLogs.Rows[i]["guid"].ToString() ));
+								hlEdit.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.ServerVariables["QUERY_STRING"], me + "_edit", tblWebLogs.Rows[i]["guid"].ToString() ));
 							}
 							break;
 						case "hlDelete":
@@ -178,13 +182,13 @@ namespace Jalmera.Net.WebLogs
 							{
 								HyperLink hlDelete = (HyperLink)ctrl;
 								hlDelete.Visible = true;
-								hlDelete.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.QueryString.ToString(), me + "_delete", tblWebLogs.Rows[i]["guid"].ToString() ));
+								hlDelete.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( HelperMethods.QueryStringBuilder( Request.ServerVariables["QUERY_STRING"], me + "_delete", tblWebLogs.Rows[i]["guid"].ToString() ), me + "_token", (string)Session[ me + "_token" ] ));
 								hlDelete.Attributes.Add("onclick", string.Format("return confirm('Delete: \\'{0}\\'?')", tblWebLogs.Rows[i]["title"].ToString().Replace("\\", "\\\\").Replace("'", "\\'")));
 							}
 							break;
 						case "hlDisplaySingle":
 							HyperLink hlDisplaySingle = (HyperLink)ctrl;
-							hlDisplaySingle.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.QueryString.ToString(), me + "_show", tblWebLogs.Rows[i]["guid"].ToString() ));
+							hlDisplaySingle.NavigateUrl = string.Format("{0}?{1}", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.ServerVariables["QUERY_STRING"], me + "_show", tblWebLogs.Rows[i]["guid"].ToString() ));
 							break;
 					}
 				}
@@ -216,7 +220,7 @@ namespace Jalmera.Net.WebLogs
 			{
 				Session[ me + "_user" ] = login.Text;
 				Session[ me + "_pass" ] = password.Text;
-				string query_string = HelperMethods.QueryStringDelete( Request.QueryString.ToString(), me + "_login" );
+				string query_string = HelperMethods.QueryStringDelete( Request.ServerVariables["QUERY_STRING"], me + "_login" );
 				if ( query_string.Length > 0 ) query_string = "?" + query_string;
 				Response.Redirect( Request.ServerVariables["SCRIPT_NAME"] + query_string) ;
 			}
@@ -253,13 +257,13 @@ namespace Jalmera.Net.WebLogs
 				return "";
 			else if ( Request.QueryString[me + "_show"] != null )
 			{
-				string query_string = HelperMethods.QueryStringDelete( Request.QueryString.ToString(), me + "_show" );
+				string query_string = HelperMethods.QueryStringDelete( Request.ServerVariables["QUERY_STRING"], me + "_show" );
 				if ( query_string.Length > 0 ) query_string = "?" + query_string;
 				return string.Format( "<A href=\"{0}\">&lt;&lt; back</A>", Request.ServerVariables["SCRIPT_NAME"] + query_string );
 			}
 			else 
 			{
-				string href = string.Format( "<A href=\"{0}?{1}\">{2}</A> ", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.QueryString.ToString(), me + "_page", "{0}" ), "{1}" );
+				string href = string.Format( "<A href=\"{0}?{1}\">{2}</A> ", Request.ServerVariables["SCRIPT_NAME"], HelperMethods.QueryStringBuilder( Request.ServerVariables["QUERY_STRING"], me + "_page", "{0}" ), "{1}" );
 				string html = "<B>";
 				for ( int pg=1; pg<=WLD.total_pages; pg++ )
 					if ( WLD.current_page == pg )
@@ -287,7 +291,7 @@ namespace Jalmera.Net.WebLogs
 		{
 			Session.Remove( me + "_user" );
 			Session.Remove( me + "_pass" );
-			string query_string = HelperMethods.QueryStringDelete( Request.QueryString.ToString(), me + "_login" );
+			string query_string = HelperMethods.QueryStringDelete( Request.ServerVariables["QUERY_STRING"], me + "_login" );
 			if ( query_string.Length > 0 ) query_string = "?" + query_string;
 			Response.Redirect( Request.ServerVariables["SCRIPT_NAME"] + query_string );
 		}

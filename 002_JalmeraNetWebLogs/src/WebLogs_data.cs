@@ -158,6 +158,8 @@ namespace Jalmera.Net.WebLogs
 			XmlDoc.SelectSingleNode( "/weblogs/channel/lastBuildDate" ).InnerText = ToGMTString( DateTime.Now );
 
 			XmlDoc.Save( _xml_file );
+			_log_count++;
+			_total_pages = CalculateTotalPages( _logs_per_page, _log_count );
 
 			return id;
 		}
@@ -181,6 +183,8 @@ namespace Jalmera.Net.WebLogs
 			XmlNode weblog = XmlDoc.DocumentElement.SelectSingleNode("/weblogs/channel/item[guid=" + ToXPathLiteral( guid ) + "]");
 			weblog.ParentNode.RemoveChild( weblog );
 			XmlDoc.Save( _xml_file );
+			_log_count--;
+			_total_pages = CalculateTotalPages( _logs_per_page, _log_count );
 		}
         
 		private DataRow LogRow( DataTable logs_table, XmlNode log_node )
