@@ -37,7 +37,7 @@ namespace Jalmera.Net.Tests
 				{
 					try { if ( http.GetAsync( Url + "/Default.aspx" ).Result.IsSuccessStatusCode ) break; }
 					catch ( AggregateException ) {}
-					if ( i == 180 ) throw new TimeoutException( "The site did not start." );
+					if ( i == 180 ) { Dispose(); throw new TimeoutException( "The site did not start." ); }
 					Thread.Sleep( 1000 );
 				}
 		}
