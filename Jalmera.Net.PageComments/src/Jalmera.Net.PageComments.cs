@@ -245,8 +245,7 @@ namespace Jalmera.Net.PageComments {
 		}
 
 		private string ToGMTString( System.DateTime date) {
-			string gmt = string.Format( "{0:ddd, dd MMM yyyy HH:mm:ss} GMT", date.ToUniversalTime());
-			return( gmt);
+			return( string.Format( "{0:ddd, dd MMM yyyy HH:mm:ss} GMT", date.ToUniversalTime()));
 		}
 
 		private string XPathLiteral( string value) {
@@ -297,7 +296,7 @@ namespace Jalmera.Net.PageComments {
 		private string _category = "";
 		private string _comment_href = "";
 		private string _post_href = "";
-		private string debug = (string) ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_debug"];
+		private string debug = ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_debug"];
 		#endregion Vars newed here
 		
 		#region Control Properities
@@ -324,8 +323,8 @@ namespace Jalmera.Net.PageComments {
 
 		#region Events
 		private void Page_Load(object sender, System.EventArgs e) {
-			string x = this._comment_file + ".xml";
-			string data_path =  (string) ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_data_path"];
+			string xml_file = this._comment_file + ".xml";
+			string data_path =  ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_data_path"];
 			if( (data_path.StartsWith("\\\\") == false) && (data_path.IndexOf(":\\") == -1) ) {
 				data_path = base.Server.MapPath( base.Request.ApplicationPath + "/" + data_path);
 			}
@@ -344,7 +343,7 @@ namespace Jalmera.Net.PageComments {
 				hlPost.Attributes.Add("onclick", _post_href.Substring(11));
 				hlPost.NavigateUrl = "javascript:void(0);";
 			} else {
-				string current_xml = data_path + x;
+				string current_xml = data_path + xml_file;
 				if( current_xml.IndexOf("/") > -1) {
 					current_xml = current_xml.Substring( current_xml.LastIndexOf("/") + 1);
 				}
@@ -355,11 +354,11 @@ namespace Jalmera.Net.PageComments {
 					current_xml = current_xml.Substring( 0, current_xml.Length - 4);
 				}
 				hlPost.NavigateUrl = String.Format( _post_href, base.Request.Path, current_xml);
-				Literal noPost = new Literal();
-				noPost.Text = String.Format( "<A href=\"{0}\">{1}</A>", HttpUtility.HtmlAttributeEncode( hlPost.NavigateUrl), hlPost.Text);
+				Literal litPost = new Literal();
+				litPost.Text = String.Format( "<A href=\"{0}\">{1}</A>", HttpUtility.HtmlAttributeEncode( hlPost.NavigateUrl), hlPost.Text);
 				for( int i = 0; i < hlPost.Parent.Controls.Count; i++) {
 					if( hlPost.Parent.Controls[ i] == hlPost) {
-						hlPost.Parent.Controls.AddAt( i + 1, noPost);
+						hlPost.Parent.Controls.AddAt( i + 1, litPost);
 						hlPost.Visible = false;
 						break;
 					}
@@ -369,18 +368,18 @@ namespace Jalmera.Net.PageComments {
 			if( _category == "" ) {
 				_category = base.Request.Path.ToLower();
 			}
-			if( File.Exists( data_path + x)) {
-				PageComments comments = new PageComments( data_path + x);
-				NameValueCollection[] mv = comments.Get( _category, true);
-				if( mv.Length == 0) {
+			if( File.Exists( data_path + xml_file)) {
+				PageComments comments = new PageComments( data_path + xml_file);
+				NameValueCollection[] nvcComments = comments.Get( _category, true);
+				if( nvcComments.Length == 0) {
 					pnlNoComment.Visible = true;
 				} else {
 					pnlComment.Visible = true;
-					litTotal.Text = mv.Length.ToString();
+					litTotal.Text = nvcComments.Length.ToString();
 				}
 			} else {
 				if( debug == "1") {
-					throw new Exception( "XML Comments file '" + data_path + x + "' not found.");
+					throw new Exception( "XML Comments file '" + data_path + xml_file + "' not found.");
 				} else {
 					throw new Exception( "XML Comments file not found.");
 				}
@@ -420,7 +419,7 @@ namespace Jalmera.Net.PageComments {
 		#region Vars newed here
 		private string _comment_file = "";
 		private string _category = "";
-		private string debug = (string) ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_debug"];
+		private string debug = ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_debug"];
 		#endregion Vars newed here
 
 		#region Control Properities
@@ -441,17 +440,17 @@ namespace Jalmera.Net.PageComments {
 
 		protected override void Render(HtmlTextWriter output)
 		{
-			string x = this._comment_file + ".xml";
+			string xml_file = this._comment_file + ".xml";
 			string data_path = ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_data_path"];
 			if( (data_path.StartsWith("\\\\") == false) && (data_path.IndexOf(":\\") == -1) ) {
 				data_path = base.Server.MapPath( base.Request.ApplicationPath + "/" + data_path);
 			}
 			data_path += "\\";
-			if( File.Exists( data_path + x)) {
+			if( File.Exists( data_path + xml_file)) {
 				// do nothing
 			} else {
 				if( debug == "1") {
-					throw new Exception( "XML Comments file '" + data_path + x + "' not found.");
+					throw new Exception( "XML Comments file '" + data_path + xml_file + "' not found.");
 				} else {
 					throw new Exception( "XML Comments file not found.");
 				}
@@ -461,7 +460,7 @@ namespace Jalmera.Net.PageComments {
 			}
 			
 			PageComments oComments;
-			oComments = new PageComments(data_path + x);
+			oComments = new PageComments(data_path + xml_file);
 			NameValueCollection[] nvcComments;
 			nvcComments = oComments.Get( _category, true);
 			if( nvcComments.Length == 0) {
@@ -545,21 +544,21 @@ namespace Jalmera.Net.PageComments {
 		private string category = "";
 		private string goback = "";
 		private string comment_file = "";
-		private string debug = (string) ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_debug"];
+		private string debug = ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_debug"];
 		#endregion vars new here
 
 		#region Events
 		private void Page_Load(object sender, System.EventArgs e) {
-			string x = this.Request.QueryString["x"] + ".xml";
+			string xml_file = this.Request.QueryString["x"] + ".xml";
 			string data_path = ConfigurationSettings.AppSettings["Jalmera.Net.PageComments_data_path"];
 			if( (data_path.StartsWith("\\\\") == false) && (data_path.IndexOf(":\\") == -1) ) {
 				data_path = base.Server.MapPath( base.Request.ApplicationPath + "/" + data_path);
 			}
 			data_path += "\\";
-			if( debug == "1" && x == ".xml") {
+			if( debug == "1" && xml_file == ".xml") {
 				throw new Exception( "QueryString variable 'x' was expected, but not supplied.");
 			}
-			comment_file = data_path + x;
+			comment_file = data_path + xml_file;
 			if( !Path.GetFullPath( comment_file).StartsWith( Path.GetFullPath( data_path), StringComparison.OrdinalIgnoreCase)) {
 				if( debug == "1") {
 					throw new Exception( "XML Comments file '" + comment_file + "' is outside the data path.");
