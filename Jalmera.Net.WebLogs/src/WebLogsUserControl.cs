@@ -72,7 +72,7 @@ namespace Jalmera.Net.WebLogs
 			string data_path = ConfigurationSettings.AppSettings["Jalmera.Net.WebLogs_data_path"];
 			if ( !data_path.StartsWith("\\\\") && data_path.IndexOf(":\\") == -1 ) data_path = Server.MapPath( Request.ApplicationPath + "/" + data_path );
 			
-			me = this.ClientID.ToString();
+			me = this.ClientID;
 			WLD = new WebLogsDataXml( data_path + "\\" + xml_file );
 
 			login_valid = ValidateLogin();

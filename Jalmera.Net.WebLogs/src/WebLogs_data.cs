@@ -117,8 +117,7 @@ namespace Jalmera.Net.WebLogs
 			XmlNodeList log_nodes = XmlDoc.DocumentElement.SelectNodes("/weblogs/channel/item");
 			for ( int i = skip; i<take; i++ )
 			{
-				DataRow drLogRow = LogRow( tblLogs, log_nodes[i] );
-				tblLogs.Rows.Add( drLogRow );
+				tblLogs.Rows.Add( LogRow( tblLogs, log_nodes[i] ) );
 			}
 
 			return tblLogs;
@@ -131,8 +130,7 @@ namespace Jalmera.Net.WebLogs
 			XmlNodeList log_nodes = XmlDoc.DocumentElement.SelectNodes("/weblogs/channel/item[guid=" + ToXPathLiteral( guid ) + "]");
 			for ( int i = 0; i<log_nodes.Count; i++ )
 			{
-				DataRow drLogRow = LogRow( tblLogs, log_nodes[i] );
-				tblLogs.Rows.Add( drLogRow );
+				tblLogs.Rows.Add( LogRow( tblLogs, log_nodes[i] ) );
 			}
 
 			return tblLogs;
@@ -237,8 +235,7 @@ namespace Jalmera.Net.WebLogs
 
 		private string ToGMTString( DateTime date )
 		{
-			string output = string.Format("{0:ddd, dd MMM yyyy HH:mm:ss} GMT", date.ToUniversalTime());
-			return output;
+			return string.Format("{0:ddd, dd MMM yyyy HH:mm:ss} GMT", date.ToUniversalTime());
 		}
 	}
 }

@@ -62,7 +62,7 @@ namespace Jalmera.Net.WebLogs
 			}
 			
 			Response.ContentType = "text/xml";
-			Response.Write( CreateRSS( data_path+xml_file, data_path+xsl_file ).OuterXml.ToString() );
+			Response.Write( CreateRSS( data_path+xml_file, data_path+xsl_file ).OuterXml );
 		}
 
 		private bool IsInsideFolder( string folder, string file )
@@ -91,7 +91,7 @@ namespace Jalmera.Net.WebLogs
 			XslTransform xsl = new XslTransform();
 			xsl.Load( rss_file );
 			StringWriter sw = new StringWriter();
-			xsl.Transform( (IXPathNavigable)XmlDoc, null, sw );
+			xsl.Transform( XmlDoc, null, sw );
 
 			transformed_rss.LoadXml(sw.ToString().Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>","<?xml version=\"1.0\" encoding=\"utf-8\"?>" ));
 
